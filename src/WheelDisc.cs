@@ -61,6 +61,7 @@ namespace WheelDiscTools
             // reset current acc.
             m_currentAccelerate = m_startAccelerate;
             m_accumTimeForRollback = 0f;
+            m_isStartRollBack = false;
         }
 
         public void endRoll()
@@ -107,6 +108,7 @@ namespace WheelDiscTools
             m_currentAccelerate = 0f;
             m_currentAngleSpeed = 0f;
             m_accumTimeForRollback = 0f;
+            m_isStartRollBack = false;
         }
 
         private void paramValidate()
@@ -237,9 +239,7 @@ namespace WheelDiscTools
                 if (m_rollbackTime <= 0)
                 {
                     Debug.LogError("m_rollbackTime <= 0.0f");
-                    // Returning here skips applying the angle, so the disc stays at the restored
-                    // original rotation for this step.
-                    return;
+                    // With no rollback time the rollback completes in this step.
                 }
 
                 m_accumTimeForRollback += Time.deltaTime;

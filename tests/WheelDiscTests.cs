@@ -141,6 +141,17 @@ namespace WheelDiscTools.Tests
             assertAngle(30, engine.angle);
             engine.step(50);
             assertAngle(30, engine.angle);
+
+            // a reset halfway through the rollback ends it: no arrival, and the disc stays put.
+            engine.disc.m_isRollback = true;
+            engine.disc.startRoll();
+            engine.step(50);
+            engine.disc.endRoll();
+            engine.step((int)Math.Round(engine.disc.m_stopSecond / 0.02) + 20);
+            engine.disc.resetRoll();
+            engine.step(50);
+            Assert.Equal(0, engine.arrivalCalls);
+            assertAngle(30, engine.angle);
         }
 
         // from 153 less than half a turn past the target 45 one round is added, from 231 two.
@@ -160,13 +171,19 @@ namespace WheelDiscTools.Tests
         public void maxSpeedCallbackFiresAgainOnSecondSpin()
         {
             var engine = new Engine().start();
+            engine.disc.m_isRollback = true;
             engine.disc.startRoll();
             engine.step(50);
             engine.disc.endRoll();
-            engine.stepToArrival();
+            // the second spin starts halfway through the rollback and ends it.
+            engine.step((int)Math.Round(engine.disc.m_stopSecond / 0.02) + 20);
             engine.disc.startRoll();
             engine.step(50);
             Assert.Equal(2, engine.maxSpeedCalls);
+            Assert.Equal(0, engine.arrivalCalls);
+            double before = engine.angle;
+            engine.step();
+            assertAngle(before + 6, engine.angle);
         }
 
         [Fact]
@@ -193,7 +210,7 @@ namespace WheelDiscTools.Tests
         }
 
         [Fact]
-        public void zeroRollbackTimeLogsErrorAndNeverArrives()
+        public void zeroRollbackTimeLogsErrorAndRollsBackAtOnce()
         {
             var log = new StringWriter();
             TextWriter stderr = Console.Error;
@@ -206,8 +223,10 @@ namespace WheelDiscTools.Tests
                 engine.disc.startRoll();
                 engine.step(50);
                 engine.disc.endRoll();
-                engine.stepToArrival(500);
-                Assert.Equal(0, engine.arrivalCalls);
+                engine.stepToArrival();
+                engine.step(20);
+                Assert.Equal(1, engine.arrivalCalls);
+                assertAngle(35, engine.angle);
                 Assert.Contains("m_rollbackTime <= 0.0f", log.ToString());
             }
             finally
