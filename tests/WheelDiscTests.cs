@@ -46,6 +46,16 @@ namespace WheelDiscTools.Tests
             return steps;
         }
 
+        // spins to top speed with rollback on, brakes, and steps to halfway through the rollback.
+        public void stepToMidRollback()
+        {
+            disc.m_isRollback = true;
+            disc.startRoll();
+            step(50);
+            disc.endRoll();
+            step((int)Math.Round(disc.m_stopSecond / 0.02) + 20);
+        }
+
         // the disc's angle about z in degrees, 0 to 360.
         public double angle
         {
@@ -115,12 +125,8 @@ namespace WheelDiscTools.Tests
         public void rollbackEasesBackBeforeArrival()
         {
             var engine = new Engine().start();
-            engine.disc.m_isRollback = true;
-            engine.disc.startRoll();
-            engine.step(50);
-            engine.disc.endRoll();
             // halfway through the rollback the disc has eased back about half of m_rollbackAngle.
-            engine.step((int)Math.Round(engine.disc.m_stopSecond / 0.02) + 20);
+            engine.stepToMidRollback();
             Assert.Equal(0, engine.arrivalCalls);
             Assert.InRange(engine.angle, 39, 41);
             Assert.InRange(engine.stepToArrival(), 18, 22);
@@ -143,11 +149,7 @@ namespace WheelDiscTools.Tests
             assertAngle(30, engine.angle);
 
             // a reset halfway through the rollback ends it: no arrival, and the disc stays put.
-            engine.disc.m_isRollback = true;
-            engine.disc.startRoll();
-            engine.step(50);
-            engine.disc.endRoll();
-            engine.step((int)Math.Round(engine.disc.m_stopSecond / 0.02) + 20);
+            engine.stepToMidRollback();
             engine.disc.resetRoll();
             engine.step(50);
             Assert.Equal(0, engine.arrivalCalls);
@@ -171,12 +173,8 @@ namespace WheelDiscTools.Tests
         public void maxSpeedCallbackFiresAgainOnSecondSpin()
         {
             var engine = new Engine().start();
-            engine.disc.m_isRollback = true;
-            engine.disc.startRoll();
-            engine.step(50);
-            engine.disc.endRoll();
             // the second spin starts halfway through the rollback and ends it.
-            engine.step((int)Math.Round(engine.disc.m_stopSecond / 0.02) + 20);
+            engine.stepToMidRollback();
             engine.disc.startRoll();
             engine.step(50);
             Assert.Equal(2, engine.maxSpeedCalls);
